@@ -16,10 +16,10 @@ namespace SytaTra
 {
     internal sealed class LauncherForm : Form
     {
-        private const string SERVER_IP = "203.0.113.10";
+        private static readonly string SERVER_IP = Environment.GetEnvironmentVariable("LAUNCHER_SERVER_IP") ?? "203.0.113.10";
         private const int SERVER_PORT = 44405;
-        private const string SITE_URL = "http://203.0.113.10";
-        private const string MANIFEST_URL = "http://203.0.113.10/updates/manifest.json";
+        private static readonly string SITE_URL = "http://" + SERVER_IP;
+        private static readonly string MANIFEST_URL = SITE_URL + "/updates/manifest.json";
 
         private readonly string _clientDir;
         private readonly string _configPath;
