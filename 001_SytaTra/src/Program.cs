@@ -84,6 +84,7 @@ namespace SytaTra
             LoadEmbeddedHero();
             BuildUi();
             LoadConfigIni();
+            CreateHandle(); // the checks below report through BeginInvoke, which needs the handle
             CheckServerStatusAsync();
             CheckUpdatesAsync();
         }
