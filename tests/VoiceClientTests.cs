@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -141,7 +143,7 @@ namespace Tests
             Rig.Mic(1000);
             using (new Game(IN_GAME))
             {
-                Start(new VoiceConfig { MicGain = 40f });
+                Start(new VoiceConfig { MicGain = 2.5f });
                 byte[] hb = Receive(1);
                 Assert.Equal(new byte[] { 3, 0x19, 0x05, 0xB2, 0x04, 4 }, hb.Skip(5).Take(6));   // map 3, x 1305, y 1203, name length
                 Assert.Equal("Elsa", Encoding.UTF8.GetString(hb, 11, 4));
@@ -154,7 +156,7 @@ namespace Tests
                 byte[] voice = Receive(2);
                 int pcmLen = BitConverter.ToUInt16(voice, 17);
                 Assert.True(pcmLen > 0 && pcmLen == voice.Length - 19);
-                Assert.All(Enumerable.Range(0, pcmLen / 2), i => Assert.Equal(32767, BitConverter.ToInt16(voice, 19 + 2 * i)));
+                Assert.All(Enumerable.Range(0, pcmLen / 2), i => Assert.Equal(2500, BitConverter.ToInt16(voice, 19 + 2 * i)));
 
                 Rig.Desktop("0", "17,77");
                 Assert.True(Rig.Until(() => Flag("_muted")));
@@ -207,10 +209,10 @@ namespace Tests
                 VoiceOverlayForm hud = Rig.Get<VoiceOverlayForm>(_ctx, "_overlay");
                 Func<string, bool> shows = label => Rig.Until(() => hud.Visible && Rig.Get<string>(hud, "_label") == label);
                 Assert.True(shows("[K] Conectando voz..."));
-                Assert.Equal(new System.Drawing.Rectangle(0, 0, 800, 600), hud.Bounds);
+                Assert.Equal(new Rectangle(0, 0, 800, 600), hud.Bounds);
                 Rig.Desktop("0", "75");
                 Assert.True(shows("FALANDO (0 perto)"));
-                Assert.Equal(System.Drawing.Color.FromArgb(52, 210, 88), Rig.Get<System.Drawing.Color>(hud, "_ringColor"));
+                Assert.Equal(Color.FromArgb(52, 210, 88), Rig.Get<Color>(hud, "_ringColor"));
                 Rig.Desktop("0", "17,77");
                 Assert.True(shows("[MUDO] CTRL+M"));
                 Rig.Get<NotifyIcon>(_ctx, "_tray").ContextMenu.MenuItems[1].PerformClick();
@@ -219,7 +221,7 @@ namespace Tests
                 _server.Send(new byte[] { 3, 1, 0, 0, 0 }, 5, _client);
                 Assert.True(shows("[K] Voz (1 perto)"));
                 SendVoice("Bob", new short[] { 1, 2 });
-                Assert.True(Rig.Until(() => Rig.Get<System.Collections.Generic.List<string>>(hud, "_speakers").Contains("Bob")));
+                Assert.True(Rig.Until(() => Rig.Get<List<string>>(hud, "_speakers").Contains("Bob")));
 
                 Rig.Desktop("9", "");
                 Assert.True(Rig.Until(() => !hud.Visible));
