@@ -93,9 +93,9 @@ namespace MuVoiceClient
         }
 
         /// <summary>Multiplica amostras de 16 bits pelo ganho, cortando no limite.</summary>
-        private static void Scale(byte[] pcm, int length, float gain)
+        private static void Scale(byte[] pcm, float gain)
         {
-            for (int i = 0; i + 1 < length; i += 2)
+            for (int i = 0; i + 1 < pcm.Length; i += 2)
             {
                 float s = BitConverter.ToInt16(pcm, i) * gain;
                 short v = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, Math.Round(s)));
@@ -113,7 +113,7 @@ namespace MuVoiceClient
             {
                 byte[] frame = new byte[n];
                 Marshal.Copy(h.lpData, frame, 0, n);
-                Scale(frame, n, _micGain);
+                Scale(frame, _micGain);
                 if (!_isMuted())
                 {
                     try { _onCaptured(frame); } catch { }
@@ -125,7 +125,7 @@ namespace MuVoiceClient
         public void EnqueueRemoteFrame(uint sid, string name, byte map, float x, byte[] pcm)
         {
             byte[] data = (byte[])pcm.Clone();
-            Scale(data, data.Length, _speakerVolume);
+            Scale(data, _speakerVolume);
             lock (_sync)
             {
                 if (_closing) return;

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game client, main.exe. It maps a page at the addresses that the voice client's
  * IxsavanMemoryReader reads (the same numbers as its constants) and, about every 100 ms, copies
- * there the character described in Character.txt in its working folder, one key=value a line:
- *   name=Elsa  map=0  x=130.5  y=120  ingame=1  chat=0
+ * there the character described in Character.txt in its working folder, one key=value a line
+ * (name=Elsa, map=0, x=130.5, y=120, ingame=1, chat=0).
  * A missing file means the player is not in game. It runs until it is ended.
  */
 #define _GNU_SOURCE
