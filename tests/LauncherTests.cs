@@ -102,6 +102,7 @@ namespace Tests
             string changed = Path.Combine(Rig.Dir, "changed.txt");
             string same = Path.Combine(Rig.Dir, "same.txt");
             string outside = Path.Combine(Path.GetDirectoryName(Rig.Dir.TrimEnd('/')), "outside.txt");
+            string tampered = Path.Combine(Rig.Dir, "tampered.txt");
             if (File.Exists(news)) File.Delete(news);
             File.WriteAllText(changed, "old");
             File.WriteAllText(same, "same");
@@ -109,10 +110,10 @@ namespace Tests
 
             Dictionary<string, string> files = new Dictionary<string, string>
             {
-                { "Data/Local/news.txt", "news" }, { "changed.txt", "new" }, { "same.txt", "same" }, { "../outside.txt", "x" }
+                { "tampered.txt", "evil" }, { "Data/Local/news.txt", "news" }, { "changed.txt", "new" }, { "same.txt", "same" }, { "../outside.txt", "x" }
             };
             string manifest = "{\"files\":[" + string.Join(",", files.Select(f =>
-                "{\"path\":\"" + f.Key + "\",\"url\":\"/updates/" + f.Key + "\",\"sha256\":\"" + Sha256(f.Value) + "\"}")) + "]}";
+                "{\"path\":\"" + f.Key + "\",\"url\":\"/updates/" + f.Key + "\",\"sha256\":\"" + Sha256(f.Key == "tampered.txt" ? "good" : f.Value) + "\"}")) + "]}";
 
             HttpListener site = new HttpListener();
             site.Prefixes.Add("http://127.0.0.1:80/");
@@ -141,6 +142,7 @@ namespace Tests
                 Assert.Equal("new", File.ReadAllText(changed));
                 Assert.Equal(sameTime, File.GetLastWriteTimeUtc(same));
                 Assert.False(File.Exists(outside));
+                Assert.False(File.Exists(tampered) || File.Exists(tampered + ".tmp"));
             }
             finally { site.Close(); }
         }

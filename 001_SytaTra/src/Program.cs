@@ -97,7 +97,8 @@ namespace SytaTra
                 using (Stream stream = asm.GetManifestResourceStream("hero-art.jpg"))
                 {
                     if (stream != null)
-                        _heroImg = Image.FromStream(stream);
+                        using (Image img = Image.FromStream(stream))
+                            _heroImg = new Bitmap(img);
                 }
             }
             catch { }
@@ -495,6 +496,11 @@ namespace SytaTra
 
                                 string tempFile = localPath + ".tmp";
                                 client.DownloadFile(SITE_URL + fileUrl + "?t=" + DateTime.UtcNow.Ticks, tempFile);
+                                if (!string.Equals(ComputeSha256(tempFile), expectedHash, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    File.Delete(tempFile);
+                                    continue;
+                                }
 
                                 // Replace
                                 if (File.Exists(localPath)) File.Delete(localPath);
