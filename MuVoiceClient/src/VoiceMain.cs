@@ -153,9 +153,9 @@ namespace MuVoiceClient
             }
 
             // --- Hotkeys globais (funcionam com o jogo em foco) ---
-            bool ctrlDown = (Win32.GetAsyncKeyState(0x11) & 0x8000) != 0; // VK_CONTROL
+            bool ctrlDown = (Win32.GetAsyncKeyState((int)Keys.ControlKey) & 0x8000) != 0;
             bool pttDown = (Win32.GetAsyncKeyState((int)_cfg.PushToTalkKey) & 0x8000) != 0;
-            bool mDown = (Win32.GetAsyncKeyState(0x4D) & 0x8000) != 0; // tecla M
+            bool mDown = (Win32.GetAsyncKeyState((int)Keys.M) & 0x8000) != 0;
 
             // Hotkeys only act when the game window has focus and chat input is closed, so typing
             // in chat never toggles the mic.
@@ -176,7 +176,7 @@ namespace MuVoiceClient
             bool pttNow = pttDown && !ctrlDown && allowGlobal;
 
             _transmitting = _audio.HasMic && gs.InGame && !_muted &&
-                (_openMic ? true : pttNow);
+                (_openMic || pttNow);
 
             // --- HUD (overlay) ---
             if (_cfg.ShowOverlay)

@@ -194,7 +194,7 @@ namespace SytaTra
             for (uint i = 0; i < totalMics; i++)
             {
                 WAVEINCAPS caps;
-                if (waveInGetDevCaps(new IntPtr((int)i), out caps, Marshal.SizeOf(typeof(WAVEINCAPS))) == 0)
+                if (waveInGetDevCaps(new IntPtr(i), out caps, Marshal.SizeOf(typeof(WAVEINCAPS))) == 0)
                     _cmbMic.Items.Add(caps.szPname);
                 else
                     _cmbMic.Items.Add("Microfone #" + (i + 1));
